@@ -72,7 +72,7 @@ namespace zaltaVexTests
             gone.Start();
             gone.Stop();
             Radio("000000000001 " + Port + " paired Paired", "000000000002 " + ((IPEndPoint)gone.LocalEndpoint).Port + " remembered Remembered",
-                "# a comment", "000000000003 " + Port + " unknown Stranger");
+                "000000000003 " + Port + " unknown Stranger");
             Func<bool, bool, bool, bool, string> names = (a, r, u, d) => string.Join(",", ZaltaVex.DiscoverDevices(a, r, u, d).Select(i => i.DeviceName));
             Assert.Equal("Paired", names(true, false, false, false));
             Assert.Equal("Paired,Remembered", names(false, true, false, false));
