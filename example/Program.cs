@@ -34,7 +34,11 @@ namespace zaltaVexExample
                 Console.WriteLine("No device selected.");
                 return;
             }
-            zaltaVex.BluetoothConnect(address, data => Console.WriteLine("RX: " + Encoding.UTF8.GetString(data)));
+            if (!zaltaVex.BluetoothConnect(address, data => Console.WriteLine("RX: " + Encoding.UTF8.GetString(data))))
+            {
+                Console.WriteLine("Could not connect.");
+                return;
+            }
             string line;
             while ((line = Console.ReadLine()) != null)
             {

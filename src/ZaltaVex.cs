@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
@@ -27,7 +28,7 @@ namespace zaltaVex
         public byte[] response = null;
         private volatile bool _closing = false;
 
-        public void BluetoothConnect(BluetoothAddress btAddr, Action<byte[]> ProcessBluetoothData)
+        public bool BluetoothConnect(BluetoothAddress btAddr, Action<byte[]> ProcessBluetoothData)
         {
             Client = new BluetoothClient();
 
@@ -46,6 +47,7 @@ namespace zaltaVex
                 // The reader gets the local stream rather than Writer, so a later cleanup that
                 // nulls Writer does not pull the stream out from under a read in progress.
                 ThreadPool.QueueUserWorkItem(o => ReadBluetoothData(stream, ProcessBluetoothData));
+                return true;
             }
             catch (SocketException socketErr)
             {
@@ -80,6 +82,9 @@ namespace zaltaVex
             {
                 Debug.WriteLine(MethodBase.GetCurrentMethod().Name + ": Bluetooth connection failed: " + e.Message);
             }
+            // A failed connect releases the client and handler, and returns false.
+            BTConnectionCleanup();
+            return false;
         }
 
         private void ReadBluetoothData(object stream, Action<byte[]> ProcessBluetoothDataRef)
@@ -103,7 +108,7 @@ namespace zaltaVex
                             byte[] data = new byte[bytesRead];
                             Array.Copy(bytes, 0, data, 0, data.Length);
                             // Runs on a thread-pool thread; an exception thrown here leaves the
-                            // loop and skips the cleanup call.
+                            // loop for the cleanup below.
                             ProcessBluetoothDataRef(data);
                         }
                     }
@@ -126,17 +131,28 @@ namespace zaltaVex
                         break;
                     }
                 }
-                // Reached on either exit path, so the link is torn down whether the peer closed it
-                // or a read failed; a second call finds the fields already null and does nothing.
-                BTConnectionCleanup();
             }
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message + Environment.NewLine + Environment.NewLine
                     + "Stack Trace:" + Environment.NewLine + e.StackTrace);
             }
+            finally
+            {
+                // Every exit, a throwing handler included, tears down this link and no newer one; the
+                // lock is the one that the synchronized send and cleanup take.
+                lock (this)
+                {
+                    if (Writer == rxStream)
+                    {
+                        BTConnectionCleanup();
+                    }
+                }
+            }
         }
 
+        // Synchronized with cleanup, so the reader thread cannot null Writer mid-send.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SendBluetoothMessage(byte[] message)
         {
             // With no open link the message is only logged, so sending before connecting or after
@@ -151,6 +167,7 @@ namespace zaltaVex
             Writer.Flush();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void BTConnectionCleanup()
         {
             // Set first so the reader thread, woken by the disposal below, treats its IOException
@@ -211,10 +228,12 @@ namespace zaltaVex
 
         public static List<BluetoothDeviceInfo> DiscoverDevices(bool authenticated, bool remembered, bool unknown, bool discovered_only)
         {
-            BluetoothClient deviceClient = new BluetoothClient();
-            // Asks for at most 255 devices; the flags pass straight through to choose which kinds
-            // are listed.
-            return deviceClient.DiscoverDevices(255, authenticated, remembered, unknown, discovered_only).ToList();
+            using (BluetoothClient deviceClient = new BluetoothClient())
+            {
+                // Asks for at most 255 devices; the flags pass straight through to choose which kinds
+                // are listed.
+                return deviceClient.DiscoverDevices(255, authenticated, remembered, unknown, discovered_only).ToList();
+            }
         }
 
         public static bool BluetoothIsEnabled()
