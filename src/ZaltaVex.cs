@@ -199,8 +199,7 @@ namespace zaltaVex
                 return null;
             }
 
-            BluetoothAddress retAddr = bldialog.SelectedDevice.DeviceAddress;
-            return retAddr;
+            return bldialog.SelectedDevice.DeviceAddress;
         }
 
         BluetoothWin32Authentication authCallBack = null;
@@ -213,7 +212,7 @@ namespace zaltaVex
             {
                 // Spaces are removed so the 6-digit number reads as one group, matching the device
                 // display.
-                MessageBoxResult result = System.Windows.MessageBox.Show("The device " + e.Device.DeviceName + " [" + ((string)e.Device.DeviceAddress.ToString()).MacWithColons() + "]" +
+                MessageBoxResult result = System.Windows.MessageBox.Show("The device " + e.Device.DeviceName + " [" + e.Device.DeviceAddress.ToString().MacWithColons() + "]" +
                     "  is wanting to pair." + Environment.NewLine + "Confirm the device is displaying this 6-digit number on the screen: " +
                     e.NumberOrPasskeyAsString.Replace(" ", "") + " and click Yes.",
                     "Bluetooth", MessageBoxButton.YesNo, MessageBoxImage.Question);
