@@ -53,21 +53,21 @@ namespace zaltaVex
             {
                 // Process any errors
                 String errCode = "";
-                switch (socketErr.ErrorCode)
+                switch (socketErr.SocketErrorCode)
                 {
-                    case 10048:
+                    case SocketError.AddressAlreadyInUse:
                         errCode = "The device is already in use.";
                         break;
-                    case 10049:
+                    case SocketError.AddressNotAvailable:
                         errCode = "The device is not available.";
                         break;
-                    case 10013:
+                    case SocketError.AccessDenied:
                         errCode = "The device access is denied.";
                         break;
-                    case 10064:
+                    case SocketError.HostDown:
                         errCode = "The device is down.";
                         break;
-                    case 10060:
+                    case SocketError.TimedOut:
                         errCode = "The device has timed out.";
                         break;
                     default:
